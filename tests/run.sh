@@ -67,7 +67,7 @@ for name in prerequisites setup_check install_needs_its_payload setup_install gu
     GUARDIAN_HOST=$(mktemp -d) TMPDIR=$(mktemp -d)
     . stubs/host.sh
     # Stops what the test started: the report server and each service by its lock file.
-    trap 'kill $(jobs -p) $(cat "$GUARDIAN_HOST"/*.pid "$GUARDIAN_HOST"/services/*.pid 2>/dev/null) 2>/dev/null || true; sleep 1' EXIT
+    trap 'kill $(jobs -p) $(cat "$GUARDIAN_HOST"/*.pid "$GUARDIAN_HOST"/services/*.pid 2>/dev/null) 2>/dev/null || true; sleep 1; rm -rf "$GUARDIAN_HOST" "$TMPDIR"' EXIT
     set -e
     "test_$name"
   )
