@@ -14,7 +14,8 @@ exits() { local want=$1 code=0; shift; mono "$@" 2>"$TMPDIR/stderr" || code=$?; 
 # waitfor CONDITION: true once CONDITION holds, within 30 s.
 waitfor() { for _ in $(seq 60); do eval "$1" && return; sleep 0.5; done; return 1; }
 server() { python3 stubs/report-server.py "$GUARDIAN_HOST/reports" 2>/dev/null & sleep 1; }
-reported='grep -qs "\"ComputerName\": \"$(uname -n)\"" "$GUARDIAN_HOST"/reports/*'
+names_this_computer() { grep -qs "\"ComputerName\": \"$(uname -n)\"" "$@"; }
+reported='names_this_computer "$GUARDIAN_HOST"/reports/*'
 
 test_prerequisites() {
   reg powershell/3/powershellengine PowerShellVersion string 5.0
@@ -46,7 +47,7 @@ test_setup_install() {
 
 test_guardian_check() {
   mono "$service/GuardianService.exe" --check > "$TMPDIR/report"
-  grep -q "\"ComputerName\": \"$(uname -n)\"" "$TMPDIR/report"
+  names_this_computer "$TMPDIR/report"
   mkdir "$GUARDIAN_HOST/bare"
   cp "$service/GuardianService.exe" "$service/Collect.ps1" "$GUARDIAN_HOST/bare"
   exits 2 "$GUARDIAN_HOST/bare/GuardianService.exe" --check
