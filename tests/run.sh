@@ -54,6 +54,14 @@ test_guardian_check() {
 }
 
 test_guardian_service() {
+  # A stop while a run waits on a server that never answers ends the run, and is no timeout.
+  python3 -c 'import socket, time; s = socket.create_server(("127.0.0.1", 8724)); time.sleep(60)' &
+  mono-service -l:"$GUARDIAN_HOST/stop.pid" -d:"$service" "$service/GuardianService.exe"
+  waitfor 'pgrep -f "$service/Collect.ps1" > /dev/null'
+  pid=$(cat "$GUARDIAN_HOST/stop.pid"); kill "$pid"
+  waitfor '! kill -0 "$pid" 2>/dev/null'
+  [ -z "$(grep -rls таймауту "$GUARDIAN_HOST/eventlog"; pgrep -f "$service/Collect.ps1")" ]
+  kill $!
   mono-service -l:"$GUARDIAN_HOST/down.pid" -d:"$service" "$service/GuardianService.exe"
   waitfor 'grep -rqs "Сбор или отправка отчёта не удались. Код 4" "$GUARDIAN_HOST/eventlog"'
   kill "$(cat "$GUARDIAN_HOST/down.pid")"

@@ -57,7 +57,8 @@ internal sealed class GuardianService : ServiceBase
                 {
                     if (!WaitForCollector(p, stopping))
                     {
-                        WriteStatus("Сбор отчёта остановлен по таймауту.");
+                        // A run killed by a stop did not time out.
+                        if (!stopping.WaitOne(0)) WriteStatus("Сбор отчёта остановлен по таймауту.");
                     }
                     else if (p.ExitCode != 0)
                     {
