@@ -13,6 +13,8 @@ passed=0 failed=0
 exits() { local want=$1 code=0; shift; mono "$@" 2>"$TMPDIR/stderr" || code=$?; [ "$code" = "$want" ]; }
 # waitfor CONDITION: true once CONDITION holds, within 30 s.
 waitfor() { for _ in $(seq 60); do eval "$1" && return; sleep 0.5; done; return 1; }
+# guardian NAME: runs the built service under mono-service, its pid in $GUARDIAN_HOST/NAME.pid.
+guardian() { mono-service -l:"$GUARDIAN_HOST/$1.pid" -d:"$service" "$service/GuardianService.exe"; }
 server() { python3 stubs/report-server.py "$GUARDIAN_HOST/reports" 2>/dev/null & sleep 1; }
 names_this_computer() { grep -qs "\"ComputerName\": \"$(uname -n)\"" "$@"; }
 reported='names_this_computer "$GUARDIAN_HOST"/reports/*'
@@ -56,17 +58,17 @@ test_guardian_check() {
 test_guardian_service() {
   # A stop while a run waits on a server that never answers ends the run, and is no timeout.
   python3 -c 'import socket, time; s = socket.create_server(("127.0.0.1", 8724)); time.sleep(60)' &
-  mono-service -l:"$GUARDIAN_HOST/stop.pid" -d:"$service" "$service/GuardianService.exe"
+  guardian stop
   waitfor 'pgrep -f "$service/Collect.ps1" > /dev/null'
   pid=$(cat "$GUARDIAN_HOST/stop.pid"); kill "$pid"
   waitfor '! kill -0 "$pid" 2>/dev/null'
   [ -z "$(grep -rls таймауту "$GUARDIAN_HOST/eventlog"; pgrep -f "$service/Collect.ps1")" ]
   kill $!
-  mono-service -l:"$GUARDIAN_HOST/down.pid" -d:"$service" "$service/GuardianService.exe"
+  guardian down
   waitfor 'grep -rqs "Сбор или отправка отчёта не удались. Код 4" "$GUARDIAN_HOST/eventlog"'
   kill "$(cat "$GUARDIAN_HOST/down.pid")"
   server
-  mono-service -l:"$GUARDIAN_HOST/up.pid" -d:"$service" "$service/GuardianService.exe"
+  guardian up
   waitfor "$reported"
 }
 
