@@ -1,11 +1,11 @@
 #!/usr/bin/env python3
 """Stand-in for the report server that Collect.ps1 sends to: listens on 127.0.0.1 at the port of
-002_part/src/Guardian.json, stores each body POSTed to its ReportUrl as a new file in FOLDER and
-answers 200; anything else gets 404. Usage: report-server.py FOLDER; stop it with kill."""
+GuardianService/src/Guardian.json, stores each body POSTed to its ReportUrl as a new file in FOLDER
+and answers 200; anything else gets 404. Usage: report-server.py FOLDER; stop it with kill."""
 import http.server, json, os, sys, tempfile, urllib.parse
 
 here = os.path.dirname(os.path.abspath(__file__))
-with open(os.path.join(here, '..', '002_part', 'src', 'Guardian.json')) as f:
+with open(os.path.join(here, '..', 'GuardianService', 'src', 'Guardian.json')) as f:
     url = urllib.parse.urlsplit(json.load(f)['ReportUrl'])
 folder = sys.argv[1]
 

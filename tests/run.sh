@@ -2,9 +2,9 @@
 # Builds both programs, then runs them under Mono on the stand-in Windows host (stubs/), a fresh
 # host for each test. Ends with "N passed, N failed" and exits 1 when a test fails.
 cd "$(dirname "$0")/.." || exit 1
-dotnet build 001_part/SetupLauncher.csproj -nologo -v q || exit 1
-launcher=$PWD/001_part/bin/Debug/net48/SetupLauncher.exe
-service=$PWD/002_part/bin/Debug/net48
+dotnet build SetupLauncher/SetupLauncher.csproj -nologo -v q || exit 1
+launcher=$PWD/SetupLauncher/bin/Debug/net48/SetupLauncher.exe
+service=$PWD/GuardianService/bin/Debug/net48
 # Without a display a dialog throws, so an empty stderr shows that none was opened.
 unset DISPLAY
 passed=0 failed=0
@@ -35,7 +35,7 @@ test_setup_check() {
 }
 
 test_install_needs_its_payload() {
-  cp 001_part/src/Install-SOLDARO.ps1 "$GUARDIAN_HOST"
+  cp SetupLauncher/src/Install-SOLDARO.ps1 "$GUARDIAN_HOST"
   code=0; pwsh -NoProfile -File "$GUARDIAN_HOST/Install-SOLDARO.ps1" -CheckOnly 2>/dev/null || code=$?
   [ "$code" = 1 ]
 }
