@@ -78,9 +78,8 @@ internal static class SetupLauncher {
         }
       }
     }
-    string shell = Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe");
     ProcessStartInfo info = new ProcessStartInfo {
-      FileName = shell,
+      FileName = Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe"),
       Arguments = "-NoProfile -STA -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + Path.Combine(folder, "Install-SOLDARO.ps1") + "\"" + (checkOnly ? " -CheckOnly" : ""),
       WorkingDirectory = folder,
       UseShellExecute = false,
